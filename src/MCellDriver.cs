@@ -33,7 +33,7 @@ namespace Rensalia.Drivers {
 
         public void ThreadStart() {
             try {
-                if (m_Thread1 == null) {
+                if (m_Thread1 == null || !m_Thread1.IsAlive) {
                     m_EventStop1 = new ManualResetEvent(false);
                     m_Thread1 = new Thread(new ThreadStart(Thread1));
                     m_Thread1.Priority = ThreadPriority.Normal;
@@ -49,7 +49,7 @@ namespace Rensalia.Drivers {
                     m_Stream = null;
                 }
                 m_Stream = stream;
-                if (m_Thread1 == null) {
+                if (m_Thread1 == null || !m_Thread1.IsAlive) {
                     m_EventStop1 = new ManualResetEvent(false);
                     m_Thread1 = new Thread(new ThreadStart(Thread1));
                     m_Thread1.Priority = ThreadPriority.Normal;

@@ -79,4 +79,20 @@ public class MCellDriverTests {
         Assert.True(driver.ThreadAlive());
         Stop();
     }
+
+    [Fact]
+    public void StartAgainAfterStopSendsCommandAndReadsNewFrames() {
+        device.Send(Header);
+        device.Send(Frame1234);
+        driver.ThreadStart(device);
+        WaitUntil(() => EventCount() == 1);
+        Stop();
+        device.Send(Header);
+        device.Send(Frame5678);
+        driver.ThreadStart();
+        WaitUntil(() => EventCount() == 2);
+        Stop();
+        Assert.Equal("om4\rom4\r", device.Received);
+        Assert.Equal(new int[] { 5, 6, 7, 8 }, events[1]);
+    }
 }
