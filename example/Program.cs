@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Threading;
 using Rensalia.Drivers;
 
 class Program {
@@ -16,9 +15,6 @@ class Program {
 
         Console.ReadLine();
         driver.ThreadStop();
-        while (driver.ThreadAlive()) {
-            Thread.Sleep(10);
-        }
         Console.WriteLine("sent to the device: " + device.Received.Replace("\r", "\\r"));
     }
 }

@@ -60,12 +60,15 @@ namespace Rensalia.Drivers {
         }
 
         public bool ThreadAlive() {
-            return m_Thread1.IsAlive;
+            return m_Thread1 != null && m_Thread1.IsAlive;
         }
 
         public void ThreadStop() {
             try {
                 m_EventStop1.Set();
+                if (Thread.CurrentThread != m_Thread1) {
+                    m_Thread1.Join();
+                }
             } catch {
             }
         }
@@ -87,6 +90,7 @@ namespace Rensalia.Drivers {
                 this.m_Stream.Write(sendData, 0, sendData.Length);
                 Thread.Sleep(200);
             } catch {
+                bExit = true;
             }
 
             while (!bExit) {
@@ -95,12 +99,14 @@ namespace Rensalia.Drivers {
                         try {
                             iRecvCount = 0;
                             do {
-                                iRecvCount = iRecvCount + m_Stream.Read(recvData, iRecvCount, 1);
+                                iRecvCount = iRecvCount + ReadStream(recvData, iRecvCount);
                             } while (iRecvCount < 4);
                             iHeaderlen = ConvertBytesToInt(recvData, 4);
                             do {
-                                iRecvCount = iRecvCount + m_Stream.Read(recvData, iRecvCount, 1);
+                                iRecvCount = iRecvCount + ReadStream(recvData, iRecvCount);
                             } while (iRecvCount < iHeaderlen);
+                        } catch (IOException) {
+                            bExit = true;
                         } catch {
                         }
                         bReadHeaderlen = true;
@@ -108,13 +114,13 @@ namespace Rensalia.Drivers {
                         try {
                             iRecvCount = 0;
                             do {
-                                iRecvCount = iRecvCount + m_Stream.Read(recvData, iRecvCount, 1);
+                                iRecvCount = iRecvCount + ReadStream(recvData, iRecvCount);
                             } while (iRecvCount < 4);
                             if (recvData[0] == 127) {
                                 if ((recvData[1] == 241) || (recvData[1] == 242)) {
                                     if ((recvData[2] == 0) && (recvData[3] == 0)) {
                                         do {
-                                            iRecvCount = iRecvCount + m_Stream.Read(recvData, iRecvCount, 1);
+                                            iRecvCount = iRecvCount + ReadStream(recvData, iRecvCount);
                                         } while (iRecvCount < 8);
                                         continue;
                                     }
@@ -124,7 +130,7 @@ namespace Rensalia.Drivers {
                                 if ((recvData[1] == 250) || (recvData[1] == 251) || (recvData[1] == 252)) {
                                     if ((recvData[2] == 0) && (recvData[3] == 0)) {
                                         do {
-                                            iRecvCount = iRecvCount + m_Stream.Read(recvData, iRecvCount, 1);
+                                            iRecvCount = iRecvCount + ReadStream(recvData, iRecvCount);
                                         } while (iRecvCount < 8);
                                         continue;
                                     }
@@ -133,9 +139,10 @@ namespace Rensalia.Drivers {
 
                             if ((recvData[1] & 0x50) == 0x50 && (recvData[1] & 0xa0) == 0x00 && (recvData[3] & 0xf0) == 0x00) {
                                 do {
-                                    iRecvCount = iRecvCount + m_Stream.Read(recvData, iRecvCount, 1);
+                                    iRecvCount = iRecvCount + ReadStream(recvData, iRecvCount);
                                 } while (iRecvCount < 8);
                                 recvData[1] = (byte)(recvData[1] & 0xaf); 
+                                iData = new int[4];
                                 i = j = 0;
                                 for (; i < 8; i += 2) {
                                     iData[j++] = ((recvData[i + 1] << 8) + recvData[i]);
@@ -147,18 +154,20 @@ namespace Rensalia.Drivers {
                             } else {
                                 bSyncEnough = false;
                                 do {
-                                    iRecvCount = iRecvCount + m_Stream.Read(recvData, iRecvCount, 1);
+                                    iRecvCount = iRecvCount + ReadStream(recvData, iRecvCount);
                                 } while (iRecvCount < 8);
                                 while (!bSyncEnough) {
                                     for (i = 0; i < iSyncLen - 1; i++) {
                                         recvData[i] = recvData[i + 1];
                                     }
-                                    iRecvCount = m_Stream.Read(recvData, iSyncLen - 1, 1);
+                                    iRecvCount = ReadStream(recvData, iSyncLen - 1);
                                     if ((recvData[1] & 0x50) == 0x50 && (recvData[1] & 0xa0) == 0x00 && (recvData[3] & 0xf0) == 0x00) {
                                         bSyncEnough = true;
                                     }
                                 }
                             }
+                        } catch (IOException) {
+                            bExit = true;
                         } catch {
                         }
                     }
@@ -188,6 +197,14 @@ namespace Rensalia.Drivers {
         private string ConvertBytesToString(byte[] bytes, int iCount) {
             string str = Encoding.UTF8.GetString(bytes, 0, iCount);
             return str;
+        }
+
+        private int ReadStream(byte[] bytes, int iOffset) {
+            int iCount = m_Stream.Read(bytes, iOffset, 1);
+            if (iCount == 0) {
+                throw new EndOfStreamException();
+            }
+            return iCount;
         }
 
         private int ConvertBytesToInt(byte[] bytes, int iLength) {

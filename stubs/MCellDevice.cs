@@ -2,6 +2,7 @@
 // The example or a test plays the device with Send(); the driver reads those bytes, and what
 // the driver writes is kept in Received. It answers nothing by itself. A read with nothing
 // queued waits a short while and throws TimeoutException, as a serial port's ReadTimeout does.
+// Close() drops the link: once the queue is empty, a read returns 0, as a stream at its end does.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,6 +14,7 @@ namespace Rensalia.Drivers {
         private int m_iReadTimeout = 200;
         private Queue<byte> m_Queue = new Queue<byte>();
         private StringBuilder m_strReceived = new StringBuilder();
+        private bool m_bClosed = false;
 
         public string Received {
             get { lock (m_Queue) { return m_strReceived.ToString(); } }
@@ -29,6 +31,9 @@ namespace Rensalia.Drivers {
 
         public override int Read(byte[] buffer, int offset, int count) {
             lock (m_Queue) {
+                if (m_Queue.Count == 0 && m_bClosed) {
+                    return 0;
+                }
                 if (m_Queue.Count == 0) {
                     Monitor.Wait(m_Queue, m_iReadTimeout);
                 }
@@ -48,6 +53,13 @@ namespace Rensalia.Drivers {
             lock (m_Queue) {
                 m_strReceived.Append(Encoding.ASCII.GetString(buffer, offset, count));
             }
+        }
+
+        protected override void Dispose(bool disposing) {
+            lock (m_Queue) {
+                m_bClosed = true;
+            }
+            base.Dispose(disposing);
         }
 
         public override bool CanRead { get { return true; } }

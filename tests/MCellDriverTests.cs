@@ -81,15 +81,26 @@ public class MCellDriverTests {
     }
 
     [Fact]
+    public void DeviceClosingTheLinkEndsTheThread() {
+        device.Send(Header);
+        device.Send(Frame1234);
+        driver.ThreadStart(device);
+        WaitUntil(() => EventCount() == 1);
+        device.Close();
+        WaitUntil(() => !driver.ThreadAlive());
+    }
+
+    [Fact]
     public void StartAgainAfterStopSendsCommandAndReadsNewFrames() {
         device.Send(Header);
         device.Send(Frame1234);
         driver.ThreadStart(device);
         WaitUntil(() => EventCount() == 1);
-        Stop();
+        Thread.Sleep(50);
+        driver.ThreadStop();
+        driver.ThreadStart();
         device.Send(Header);
         device.Send(Frame5678);
-        driver.ThreadStart();
         WaitUntil(() => EventCount() == 2);
         Stop();
         Assert.Equal("om4\rom4\r", device.Received);
