@@ -96,7 +96,7 @@ public class MCellDriverTests {
         device.Send(Frame1234);
         driver.ThreadStart(device);
         WaitUntil(() => EventCount() == 1);
-        Thread.Sleep(50);
+        Thread.Sleep(50);   // the thread now waits in a read
         driver.ThreadStop();
         driver.ThreadStart();
         device.Send(Header);
