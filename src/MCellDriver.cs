@@ -190,13 +190,11 @@ namespace Rensalia.Drivers {
 
         private byte[] ConvertStringToBytes(string strText) {
             UTF8Encoding encoding = new UTF8Encoding();
-            byte[] sendData = encoding.GetBytes(strText);
-            return sendData;
+            return encoding.GetBytes(strText);
         }
 
         private string ConvertBytesToString(byte[] bytes, int iCount) {
-            string str = Encoding.UTF8.GetString(bytes, 0, iCount);
-            return str;
+            return Encoding.UTF8.GetString(bytes, 0, iCount);
         }
 
         private int ReadStream(byte[] bytes, int iOffset) {
